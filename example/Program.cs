@@ -4,7 +4,8 @@ using System.Net.NetworkInformation;
 using Agilent.TMFramework.Connectivity;
 
 /// <summary>
-/// Plays the instrument: claims its host name and advertises its LXI services.
+/// Plays the instrument: claims its host name, advertises its LXI services, then watches the
+/// same service types on the LAN for a few seconds.
 /// Usage: LxiInstrumentExample.exe model serial instClass ipv4Address
 /// </summary>
 internal static class Program
@@ -33,6 +34,18 @@ internal static class Program
             serviceName, instClass, model, serial, "1.0.0");
         Console.WriteLine("RegisterLxiServices:  {0} on {1}, service name {2}", err, adapter.Name, LxiMdnsAdaptor.ResolvedServiceName);
         Console.WriteLine("registered services:  {0}", LxiMdnsAdaptor.RegisteredServices);
+
+        LxiMdnsAdaptor.ConfigureServiceMonitoring((uint)mac.Length, mac, services);
+        LxiMdnsAdaptor.LxiMdnsServiceChanged += PrintServiceChange;
+        System.Threading.Thread.Sleep(3000);
+        LxiMdnsAdaptor.LxiMdnsServiceChanged -= PrintServiceChange;
         return (0);
+    }
+
+    private static void PrintServiceChange(object sender, LxiMdnsServiceChangedEventArgs args) {
+        LxiMdnsService service = args.Service;
+        Console.WriteLine("{0} {1} ({2}) port {3} on {4} {5}", args.Added ? "found:" : "gone: ", service.ServiceName,
+            service.ServiceType, service.Port, service.HostName, service.HostIpAddress);
+        Console.WriteLine("       {0}", string.Join(" ", service.TxtFields.Select(field => field.Name + "=" + field.Value)));
     }
 }

@@ -32,8 +32,13 @@ typedef struct _DNSRecordRef_t *DNSRecordRef;
 
 typedef void (*RegisterRecordReply)(DNSServiceRef, DNSRecordRef, uint32_t, int32_t, void *);
 typedef void (*RegisterReply)(DNSServiceRef, uint32_t, int32_t, const char *, const char *, const char *, void *);
+typedef void (*BrowseReply)(DNSServiceRef, uint32_t, uint32_t, int32_t, const char *, const char *, const char *, void *);
+typedef void (*ResolveReply)(DNSServiceRef, uint32_t, uint32_t, int32_t, const char *, const char *, uint16_t, uint16_t,
+                             const unsigned char *, void *);
+typedef void (*QueryRecordReply)(DNSServiceRef, uint32_t, uint32_t, int32_t, const char *, uint16_t, uint16_t, uint16_t,
+                                 const void *, uint32_t, void *);
 
-enum kind { CONNECTION, REGISTER };
+enum kind { CONNECTION, REGISTER, BROWSE, RESOLVE, QUERY };
 
 struct _DNSRecordRef_t {
     struct _DNSRecordRef_t *next;
@@ -60,7 +65,7 @@ struct _DNSServiceRef_t {
     int pipe[2];
     void *callback, *context;
     reply *replies;
-    /* REGISTER: the service (registered once it holds its name) */
+    /* REGISTER: the service (registered once it holds its name); BROWSE: the type watched */
     int registered;
     uint32_t ifindex;
     char name[256], regtype[256], domain[256], host[256];
@@ -152,6 +157,48 @@ static int type_equal(const char *a, const char *b)
     return la == lb && strncasecmp(a, b, la) == 0;
 }
 
+static int same_interface(uint32_t a, uint32_t b)
+{
+    return a == 0 || b == 0 || a == b;
+}
+
+/* tells a browser of the service's type that the service came or went */
+static void tell_browser(DNSServiceRef browser, DNSServiceRef service, int added)
+{
+    if (browser->kind != BROWSE || !type_equal(browser->regtype, service->regtype)
+        || !same_interface(browser->ifindex, service->ifindex))
+        return;
+    reply *r = new_reply(browser, added ? FLAG_ADD : 0, NO_ERROR);
+    r->ifindex = service->ifindex;
+    copy(r->name, service->name);
+    copy(r->regtype, service->regtype);
+    copy(r->domain, service->domain);
+    make_ready(browser, r);
+}
+
+static void tell_browsers(DNSServiceRef service, int added)
+{
+    for (DNSServiceRef ref = s_refs; ref; ref = ref->next)
+        tell_browser(ref, service, added);
+}
+
+/* <instance>.<type>.<domain>, the instance's dots and blanks escaped as DNS-SD does */
+static void full_name(char *out, const char *name, const char *regtype, const char *domain)
+{
+    char *o = out;
+    for (const unsigned char *c = (const unsigned char *)name; *c && o < out + 200; c++) {
+        if (*c == '.' || *c == '\\') {
+            *o++ = '\\';
+            *o++ = (char)*c;
+        } else if (*c <= ' ') {
+            o += sprintf(o, "\\%03d", *c);
+        } else {
+            *o++ = (char)*c;
+        }
+    }
+    snprintf(o, 256 - (o - out), ".%s.%s", regtype, domain);
+}
+
 int DNSServiceRefSockFD(DNSServiceRef ref)
 {
     return ref ? ref->pipe[0] : -1;
@@ -188,6 +235,17 @@ int32_t DNSServiceProcessResult(DNSServiceRef ref)
     case REGISTER:
         ((RegisterReply)r->callback)(ref, r->flags, r->err, r->name, r->regtype, r->domain, r->context);
         break;
+    case BROWSE:
+        ((BrowseReply)r->callback)(ref, r->flags, r->ifindex, r->err, r->name, r->regtype, r->domain, r->context);
+        break;
+    case RESOLVE:
+        ((ResolveReply)r->callback)(ref, r->flags, r->ifindex, r->err, r->name, r->host, r->port, r->len, r->data,
+                                    r->context);
+        break;
+    case QUERY:
+        ((QueryRecordReply)r->callback)(ref, r->flags, r->ifindex, r->err, r->name, 1, 1, r->len, r->data, 120,
+                                        r->context);
+        break;
     }
     free(r);
     return NO_ERROR;
@@ -203,6 +261,8 @@ void DNSServiceRefDeallocate(DNSServiceRef ref)
             *at = ref->next;
             break;
         }
+    if (ref->registered)
+        tell_browsers(ref, 0);
     while (ref->replies) {
         reply *r = ref->replies;
         ref->replies = r->next;
@@ -281,13 +341,81 @@ int32_t DNSServiceRegister(DNSServiceRef *sdRef, uint32_t flags, uint32_t interf
     ref->port = port;
     ref->txtlen = txtLen;
     memcpy(ref->txt, txtRecord, txtLen);
-    ref->registered = err == NO_ERROR;
+    if (err == NO_ERROR) {
+        ref->registered = 1;
+        tell_browsers(ref, 1);
+    }
     reply *r = new_reply(ref, FLAG_ADD, err);
     copy(r->name, ref->name);
     copy(r->regtype, ref->regtype);
     copy(r->domain, ref->domain);
     reply_after_probe(ref, r);
     *sdRef = ref;
+    pthread_mutex_unlock(&s_lock);
+    return NO_ERROR;
+}
+
+int32_t DNSServiceBrowse(DNSServiceRef *sdRef, uint32_t flags, uint32_t interfaceIndex, const char *regtype,
+                         const char *domain, BrowseReply callBack, void *context)
+{
+    if (!regtype)
+        return BAD_PARAM;
+    pthread_mutex_lock(&s_lock);
+    DNSServiceRef browser = new_ref(BROWSE, (void *)callBack, context);
+    browser->ifindex = interfaceIndex;
+    copy(browser->regtype, regtype);
+    /* a browser hears first of what is there, then of what comes and goes */
+    for (DNSServiceRef ref = s_refs; ref; ref = ref->next)
+        if (ref->registered)
+            tell_browser(browser, ref, 1);
+    *sdRef = browser;
+    pthread_mutex_unlock(&s_lock);
+    return NO_ERROR;
+}
+
+int32_t DNSServiceResolve(DNSServiceRef *sdRef, uint32_t flags, uint32_t interfaceIndex, const char *name,
+                          const char *regtype, const char *domain, ResolveReply callBack, void *context)
+{
+    if (!name || !regtype || !domain)
+        return BAD_PARAM;
+    pthread_mutex_lock(&s_lock);
+    DNSServiceRef resolver = new_ref(RESOLVE, (void *)callBack, context);
+    for (DNSServiceRef ref = s_refs; ref; ref = ref->next)
+        if (ref->registered && strcasecmp(ref->name, name) == 0 && type_equal(ref->regtype, regtype)
+            && type_equal(ref->domain, domain) && same_interface(ref->ifindex, interfaceIndex)) {
+            reply *r = new_reply(resolver, 0, NO_ERROR);
+            r->ifindex = ref->ifindex;
+            full_name(r->name, ref->name, ref->regtype, ref->domain);
+            copy(r->host, ref->host);
+            r->port = ref->port;
+            r->len = ref->txtlen;
+            memcpy(r->data, ref->txt, ref->txtlen);
+            make_ready(resolver, r);
+            break;
+        }
+    *sdRef = resolver;
+    pthread_mutex_unlock(&s_lock);
+    return NO_ERROR;
+}
+
+int32_t DNSServiceQueryRecord(DNSServiceRef *sdRef, uint32_t flags, uint32_t interfaceIndex, const char *fullname,
+                              uint16_t rrtype, uint16_t rrclass, QueryRecordReply callBack, void *context)
+{
+    if (!fullname)
+        return BAD_PARAM;
+    pthread_mutex_lock(&s_lock);
+    DNSServiceRef query = new_ref(QUERY, (void *)callBack, context);
+    query->ifindex = interfaceIndex;
+    for (DNSServiceRef ref = s_refs; ref; ref = ref->next)
+        for (DNSRecordRef held = ref->records; held; held = held->next)
+            if (held->rrtype == rrtype && type_equal(held->name, fullname)) {
+                reply *r = new_reply(query, FLAG_ADD, NO_ERROR);
+                copy(r->name, held->name);
+                r->len = held->rdlen;
+                memcpy(r->data, held->rdata, held->rdlen);
+                make_ready(query, r);
+            }
+    *sdRef = query;
     pthread_mutex_unlock(&s_lock);
     return NO_ERROR;
 }

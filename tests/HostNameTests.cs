@@ -15,6 +15,8 @@ namespace Agilent.TMFramework.Connectivity.Tests
 
         public void Dispose() {
             LxiMdnsAdaptor.RegisterHostNameComplete = null;
+            // The worker clears its busy flag just after the event
+            SpinWait.SpinUntil(() => !LxiMdnsAdaptor.RegisterHostNameIsBusy, 5000);
         }
 
         [Theory]

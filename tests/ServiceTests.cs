@@ -19,6 +19,8 @@ namespace Agilent.TMFramework.Connectivity.Tests
 
         public void Dispose() {
             LxiMdnsAdaptor.RegisterLxiServicesComplete = null;
+            // The worker clears its busy flag just after the event
+            SpinWait.SpinUntil(() => !LxiMdnsAdaptor.RegisterLxiServicesIsBusy, 5000);
         }
 
         private LxiMdnsError Register(LxiMdnsServiceType serviceTypes, string serviceName) {

@@ -577,8 +577,13 @@ namespace Agilent.TMFramework.Connectivity
         /// </summary>
         unsafe public static event EventHandler<LxiMdnsServiceChangedEventArgs> LxiMdnsServiceChanged {
             add {
+                bool firstHandler = (s_lxiMdnsServiceChanged == null);
                 s_lxiMdnsServiceChanged = (EventHandler<LxiMdnsServiceChangedEventArgs>)
                     Delegate.Combine(s_lxiMdnsServiceChanged, value);
+                // The first handler starts browsing with what ConfigureServiceMonitoring stored
+                if (firstHandler) {
+                    StartServiceBrowsing();
+                }
             }
             remove {
                 s_lxiMdnsServiceChanged = (EventHandler<LxiMdnsServiceChangedEventArgs>)
@@ -590,11 +595,13 @@ namespace Agilent.TMFramework.Connectivity
                     s_browseStopNow = true;
 
                     // Cancel any active service query activities
+                    Monitor.Enter(s_browseLock);
                     if (s_firstBrowseService != null) {
                         FreeServiceList(ref s_firstBrowseService, ref s_lastBrowseService);
                         s_firstBrowseService = null;
                         s_lastBrowseService = null;
                     }
+                    Monitor.Exit(s_browseLock);
                 }
             }
         }

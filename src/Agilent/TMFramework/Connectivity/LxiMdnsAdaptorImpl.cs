@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 
 namespace Agilent.TMFramework.Connectivity
 {
@@ -30,6 +32,15 @@ namespace Agilent.TMFramework.Connectivity
         /// </summary>
         unsafe private static NativeMethods.DNSServiceRegisterRecordReply s_registerRecordReply = Module1.RegisterRecordReply;
         unsafe private static NativeMethods.DNSServiceRegisterReply s_registerServiceReply = RegisterServiceReply;
+        unsafe private static NativeMethods.DNSServiceBrowseReply s_browseReply = BrowseReply;
+        unsafe private static NativeMethods.DNSServiceResolveReply s_resolveReply = ResolveReply;
+        unsafe private static NativeMethods.DNSServiceQueryRecordReply s_addressReply = AddressReply;
+
+        /// <summary>
+        /// Held while the browse list is read or freed, so a handler removed on another thread
+        /// never frees a ref the worker is using.
+        /// </summary>
+        private static object s_browseLock = new object();
 
         #endregion
 
@@ -245,6 +256,159 @@ namespace Agilent.TMFramework.Connectivity
                 txtRecord.AddRange(text);
             }
             return (txtRecord.ToArray());
+        }
+
+        #endregion
+
+        #region Private Methods (Service Browsing)
+
+        /// <summary>
+        /// Browses each configured type on the configured adapter, then starts the worker that
+        /// waits for the replies.
+        /// </summary>
+        unsafe private static void StartServiceBrowsing() {
+            if ((s_browseReplyWorkerThread != null) && (s_browseReplyWorkerThread != Thread.CurrentThread)) {
+                s_browseReplyWorkerThread.Join();
+            }
+            s_browseStopNow = false;
+            NetworkInterface adapter = FindAdapter(s_browseMacAddressLength, s_browseMacAddress);
+            uint interfaceIndex = (adapter == null) ? 0 : (uint)adapter.GetIPProperties().GetIPv4Properties().Index;
+            foreach (LxiMdnsServiceType serviceType in s_dnsSdServiceTypes.Where(type => (s_browseServiceTypes & type) != 0)) {
+                LxiMdnsServiceListElement* browse = NewServiceListElement(DnsSdType(serviceType), serviceType);
+                _DNSServiceRef_t* browseRef;
+                if (NativeMethods.DNSServiceBrowse(&browseRef, 0, interfaceIndex, DnsSdType(serviceType), null, s_browseReply, browse) == 0) {
+                    browse->ServiceRef = browseRef;
+                    Module1.SetFd(browse, Module1.DNSServiceRefSockFD(browseRef));
+                }
+                if (s_firstBrowseService == null) {
+                    s_firstBrowseService = browse;
+                } else {
+                    Module1.SetNext(s_lastBrowseService, browse);
+                }
+                s_lastBrowseService = browse;
+            }
+            s_browseReplyWorkerThread = new Thread(BrowseReplyWorker);
+            s_browseReplyWorkerThread.IsBackground = true;
+            s_browseReplyWorkerThread.Start();
+        }
+
+        /// <summary>
+        /// Waits with select on the browse refs and the refs of the services being resolved, and
+        /// hands each reply to its callback, until BrowseStopNow.
+        /// </summary>
+        unsafe private static void BrowseReplyWorker() {
+            fd_set readSet;
+            timeval timeout;
+            while (!BrowseStopNow) {
+                readSet.fd_count = 0;
+                lock (s_browseLock) {
+                    for (LxiMdnsServiceListElement* browse = s_firstBrowseService; browse != null; browse = Module1.GetNext(browse)) {
+                        readSet.fd_array[readSet.fd_count++] = (uint)Module1.GetFd(browse);
+                    }
+                    for (LxiMdnsServiceInstance* instance = s_firstServiceInstance; (instance != null) && (readSet.fd_count < 64); instance = instance->next) {
+                        if (instance->serviceRef != null) {
+                            readSet.fd_array[readSet.fd_count++] = (uint)instance->socketDescriptor;
+                        }
+                    }
+                }
+                timeout.tv_sec = 0;
+                timeout.tv_usec = 100000;
+                if (Module1.select(0, &readSet, null, null, &timeout) <= 0) {
+                    continue;
+                }
+                lock (s_browseLock) {
+                    // A handler may remove itself and so free the browse list: stop at once then
+                    LxiMdnsServiceListElement* browse = s_firstBrowseService;
+                    while ((browse != null) && !BrowseStopNow) {
+                        LxiMdnsServiceListElement* next = Module1.GetNext(browse);
+                        if (Module1.__WSAFDIsSet((uint)Module1.GetFd(browse), &readSet) != 0) {
+                            Module1.DNSServiceProcessResult(browse->ServiceRef);
+                        }
+                        browse = next;
+                    }
+                    for (LxiMdnsServiceInstance* instance = s_firstServiceInstance; (instance != null) && !BrowseStopNow; instance = instance->next) {
+                        if ((instance->serviceRef != null) && (Module1.__WSAFDIsSet((uint)instance->socketDescriptor, &readSet) != 0)) {
+                            Module1.DNSServiceProcessResult(instance->serviceRef);
+                        }
+                    }
+                }
+            }
+            // The services still being resolved go with the worker
+            while (s_firstServiceInstance != null) {
+                LxiMdnsServiceInstance* instance = s_firstServiceInstance;
+                s_firstServiceInstance = instance->next;
+                ReleaseServiceInstance(instance);
+                Module1.delete(instance);
+            }
+            s_lastServiceInstance = null;
+        }
+
+        /// <summary>
+        /// A service came: resolve it. A service went: raise LxiMdnsServiceChanged with Added false.
+        /// </summary>
+        unsafe private static void BrowseReply(_DNSServiceRef_t* sdRef, uint flags, uint interfaceIndex, int errorCode, sbyte* serviceName, sbyte* regtype, sbyte* replyDomain, void* context) {
+            LxiMdnsService service = new LxiMdnsService();
+            service.ServiceName = new string(serviceName);
+            service.ServiceType = Module1.GetServiceType((LxiMdnsServiceListElement*)context);
+            service.Domain = new string(replyDomain);
+            if ((errorCode != 0) || ((flags & NativeMethods.kDNSServiceFlagsAdd) == 0)) {
+                OnLxiMdnsServiceChanged(new LxiMdnsServiceChangedEventArgs(false, (int)interfaceIndex, (LxiMdnsError)errorCode, service));
+                return;
+            }
+            LxiMdnsServiceInstance* instance = (LxiMdnsServiceInstance*)Module1.@new((uint)sizeof(LxiMdnsServiceInstance));
+            instance->next = null;
+            instance->interfaceIndex = interfaceIndex;
+            instance->service = GCHandle.ToIntPtr(GCHandle.Alloc(service));
+            _DNSServiceRef_t* resolveRef = null;
+            NativeMethods.DNSServiceResolve(&resolveRef, 0, interfaceIndex, serviceName, regtype, replyDomain, s_resolveReply, instance);
+            instance->serviceRef = resolveRef;
+            GatherServiceDetails(instance);
+        }
+
+        /// <summary>
+        /// The service's host, port and TXT record are known: ask for the host's IPv4 address.
+        /// </summary>
+        unsafe private static void ResolveReply(_DNSServiceRef_t* sdRef, uint flags, uint interfaceIndex, int errorCode, sbyte* fullname, sbyte* hosttarget,
+            ushort port, ushort txtLen, byte* txtRecord, void* context) {
+            LxiMdnsServiceInstance* instance = (LxiMdnsServiceInstance*)context;
+            LxiMdnsService service = (LxiMdnsService)GCHandle.FromIntPtr(instance->service).Target;
+            service.Port = (ushort)IPAddress.NetworkToHostOrder((short)port);
+            service.FullDnsName = new string(fullname);
+            service.HostName = new string(hosttarget);
+            for (int at = 0; at < txtLen; at += txtRecord[at] + 1) {
+                string field = Encoding.UTF8.GetString(txtRecord + at + 1, Math.Min(txtRecord[at], txtLen - at - 1));
+                int equals = field.IndexOf('=');
+                service.TxtFields.Add((equals < 0) ? new LxiMdnsTxtField(field, null) :
+                    new LxiMdnsTxtField(field.Substring(0, equals), field.Substring(equals + 1)));
+            }
+            _DNSServiceRef_t* queryRef;
+            NativeMethods.DNSServiceQueryRecord(&queryRef, 0, interfaceIndex, hosttarget, NativeMethods.kDNSServiceType_A,
+                NativeMethods.kDNSServiceClass_IN, s_addressReply, instance);
+            Module1.DNSServiceRefDeallocate(sdRef);
+            instance->serviceRef = queryRef;
+            instance->socketDescriptor = Module1.DNSServiceRefSockFD(queryRef);
+        }
+
+        /// <summary>
+        /// The host's address is known: the service is complete, so LxiMdnsServiceChanged is raised.
+        /// </summary>
+        unsafe private static void AddressReply(_DNSServiceRef_t* sdRef, uint flags, uint interfaceIndex, int errorCode, sbyte* fullname, ushort rrtype,
+            ushort rrclass, ushort rdlen, byte* rdata, uint ttl, void* context) {
+            LxiMdnsServiceInstance* instance = (LxiMdnsServiceInstance*)context;
+            LxiMdnsService service = (LxiMdnsService)GCHandle.FromIntPtr(instance->service).Target;
+            if (rdlen == 4) {
+                service.HostIpAddress = new IPAddress(*(uint*)rdata).ToString();
+            }
+            ReleaseServiceInstance(instance);
+            OnLxiMdnsServiceChanged(new LxiMdnsServiceChangedEventArgs(true, (int)instance->interfaceIndex, (LxiMdnsError)errorCode, service));
+        }
+
+        unsafe private static void ReleaseServiceInstance(LxiMdnsServiceInstance* instance) {
+            if (instance->serviceRef != null) {
+                Module1.DNSServiceRefDeallocate(instance->serviceRef);
+                GCHandle.FromIntPtr(instance->service).Free();
+                instance->serviceRef = null;
+            }
         }
 
         #endregion

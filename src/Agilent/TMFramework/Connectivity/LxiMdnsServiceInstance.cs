@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace Agilent.TMFramework.Connectivity
@@ -12,5 +13,10 @@ namespace Agilent.TMFramework.Connectivity
         internal LxiMdnsServiceInstance* next;
         internal _DNSServiceRef_t* serviceRef;
         internal int socketDescriptor;
+        internal uint interfaceIndex;
+        /// <summary>
+        /// GCHandle of the LxiMdnsService that the resolve and the address query fill in.
+        /// </summary>
+        internal IntPtr service;
     }
 }

@@ -9,6 +9,7 @@ namespace Agilent.TMFramework.Connectivity
     /// </summary>
     internal static unsafe class NativeMethods
     {
+        internal const uint kDNSServiceFlagsAdd = 0x2;
         internal const uint kDNSServiceFlagsNoAutoRename = 0x8;
         internal const uint kDNSServiceFlagsUnique = 0x20;
         internal const ushort kDNSServiceType_A = 1;
@@ -19,6 +20,17 @@ namespace Agilent.TMFramework.Connectivity
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         internal delegate void DNSServiceRegisterReply(_DNSServiceRef_t* sdRef, uint flags, int errorCode, sbyte* name, sbyte* regtype, sbyte* domain, void* context);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        internal delegate void DNSServiceBrowseReply(_DNSServiceRef_t* sdRef, uint flags, uint interfaceIndex, int errorCode, sbyte* serviceName, sbyte* regtype, sbyte* replyDomain, void* context);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        internal delegate void DNSServiceResolveReply(_DNSServiceRef_t* sdRef, uint flags, uint interfaceIndex, int errorCode, sbyte* fullname, sbyte* hosttarget,
+            ushort port, ushort txtLen, byte* txtRecord, void* context);
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        internal delegate void DNSServiceQueryRecordReply(_DNSServiceRef_t* sdRef, uint flags, uint interfaceIndex, int errorCode, sbyte* fullname, ushort rrtype,
+            ushort rrclass, ushort rdlen, byte* rdata, uint ttl, void* context);
 
         [SuppressUnmanagedCodeSecurity]
         [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
@@ -33,5 +45,20 @@ namespace Agilent.TMFramework.Connectivity
         [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
         internal static extern int DNSServiceRegister(_DNSServiceRef_t** sdRef, uint flags, uint interfaceIndex, string name, string regtype,
             string domain, string host, ushort port, ushort txtLen, byte[] txtRecord, DNSServiceRegisterReply callBack, void* context);
+    
+        [SuppressUnmanagedCodeSecurity]
+        [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
+        internal static extern int DNSServiceBrowse(_DNSServiceRef_t** sdRef, uint flags, uint interfaceIndex, string regtype, string domain,
+            DNSServiceBrowseReply callBack, void* context);
+
+        [SuppressUnmanagedCodeSecurity]
+        [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
+        internal static extern int DNSServiceResolve(_DNSServiceRef_t** sdRef, uint flags, uint interfaceIndex, sbyte* name, sbyte* regtype,
+            sbyte* domain, DNSServiceResolveReply callBack, void* context);
+
+        [SuppressUnmanagedCodeSecurity]
+        [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
+        internal static extern int DNSServiceQueryRecord(_DNSServiceRef_t** sdRef, uint flags, uint interfaceIndex, sbyte* fullname, ushort rrtype,
+            ushort rrclass, DNSServiceQueryRecordReply callBack, void* context);
     }
 }
