@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -42,6 +43,8 @@ namespace Agilent.TMFramework.Connectivity
         /// </summary>
         private static object s_browseLock = new object();
 
+        private static bool s_watchingAdapter;
+
         #endregion
 
         #region Private Methods (Host Name resolution)
@@ -75,7 +78,11 @@ namespace Agilent.TMFramework.Connectivity
                 hostName = string.Format("{0}-{1}", desiredHostName, suffix);
             }
             if (err == LxiMdnsError.NoError) {
+                string oldHostName = s_resolvedHostName;
                 s_resolvedHostName = hostName;
+                if ((oldHostName != null) && (oldHostName != hostName)) {
+                    OnLxiMdnsHostNameChanged(new LxiMdnsHostNameChangedEventArgs(hostName, oldHostName));
+                }
             }
             return (err);
         }
@@ -157,7 +164,17 @@ namespace Agilent.TMFramework.Connectivity
                 // Cancelled: release what was registered
                 ReleaseServices();
             } else if (s_registeredServiceTypes != LxiMdnsServiceType.None) {
+                string oldServiceName = s_resolvedServiceName;
                 s_resolvedServiceName = serviceName;
+                if ((oldServiceName != null) && (oldServiceName != serviceName)) {
+                    OnLxiMdnsServiceNameChanged(new LxiMdnsServiceNameChangedEventArgs(serviceName, oldServiceName));
+                }
+                // From now on the adapter is watched
+                s_adapterWasDeleted = false;
+                if (!s_watchingAdapter) {
+                    s_watchingAdapter = true;
+                    NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
+                }
             }
             return (err);
         }
@@ -256,6 +273,34 @@ namespace Agilent.TMFramework.Connectivity
                 txtRecord.AddRange(text);
             }
             return (txtRecord.ToArray());
+        }
+
+        #endregion
+
+        #region Private Methods (LAN connection)
+
+        /// <summary>
+        /// When the adapter of the registered services goes away, the registrations are released;
+        /// when it is back with an IPv4 address they are registered again at that address, if
+        /// EnableLanConnectReregister is set.
+        /// </summary>
+        private static void OnNetworkAddressChanged(object sender, EventArgs args) {
+            NetworkInterface adapter = FindAdapter(s_macAddressLength, s_macAddress);
+            UnicastIPAddressInformation address = ((adapter == null) || (adapter.OperationalStatus != OperationalStatus.Up)) ? null :
+                adapter.GetIPProperties().UnicastAddresses.FirstOrDefault(unicast => unicast.Address.AddressFamily == AddressFamily.InterNetwork);
+            if ((address == null) && !s_adapterWasDeleted) {
+                s_adapterWasDeleted = true;
+                ReleaseHostName();
+                ReleaseServices();
+            } else if ((address != null) && s_adapterWasDeleted) {
+                s_adapterWasDeleted = false;
+                s_adapterIpV4Address = BitConverter.ToUInt32(address.Address.GetAddressBytes(), 0);
+                if (s_enableLanConnectReregister) {
+                    RegisterHostName(s_resolvedHostName, s_desiredHostName, new IPAddress(s_adapterIpV4Address).ToString());
+                    RegisterLxiServices(s_macAddressLength, s_macAddress, s_serviceTypes, s_resolvedHostName, s_resolvedServiceName,
+                        s_desiredServiceName, s_instClass, s_model, s_serialNumber, s_firmwareVersion);
+                }
+            }
         }
 
         #endregion
