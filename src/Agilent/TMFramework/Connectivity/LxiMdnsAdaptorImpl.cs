@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -174,6 +175,7 @@ namespace Agilent.TMFramework.Connectivity
                 if (!s_watchingAdapter) {
                     s_watchingAdapter = true;
                     NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
+                    NetworkChange.NetworkAvailabilityChanged += OnNetworkAddressChanged;
                 }
             }
             return (err);
@@ -282,8 +284,9 @@ namespace Agilent.TMFramework.Connectivity
         /// <summary>
         /// When the adapter of the registered services goes away, the registrations are released;
         /// when it is back with an IPv4 address they are registered again at that address, if
-        /// EnableLanConnectReregister is set.
+        /// EnableLanConnectReregister is set. One change is handled at a time.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void OnNetworkAddressChanged(object sender, EventArgs args) {
             NetworkInterface adapter = FindAdapter(s_macAddressLength, s_macAddress);
             UnicastIPAddressInformation address = ((adapter == null) || (adapter.OperationalStatus != OperationalStatus.Up)) ? null :
