@@ -93,6 +93,7 @@ namespace Agilent.TMFramework.Connectivity
         /// </summary>
         unsafe private static LxiMdnsError RegisterHostRecord(string hostName, uint address) {
             LxiMdnsServiceListElement* record = NewServiceListElement(hostName, LxiMdnsServiceType.Address);
+            s_hostNameRecord = record;
             _DNSServiceRef_t* connection;
             _DNSRecordRef_t* recordRef;
             int err = Module1.DNSServiceCreateConnection(&connection);
@@ -107,12 +108,9 @@ namespace Agilent.TMFramework.Connectivity
                 err = WaitForReply(record, ref s_registerHostNameStopNow);
             }
             if (err != 0) {
-                Module1.ReleaseServiceListElement(record);
-                Module1.delete(record);
-                return ((LxiMdnsError)err);
+                ReleaseHostName();
             }
-            s_hostNameRecord = record;
-            return (LxiMdnsError.NoError);
+            return ((LxiMdnsError)err);
         }
 
         unsafe private static void ReleaseHostName() {
@@ -189,12 +187,7 @@ namespace Agilent.TMFramework.Connectivity
             LxiMdnsError result = LxiMdnsError.NoError;
             foreach (LxiMdnsServiceType serviceType in s_dnsSdServiceTypes.Where(type => (serviceTypes & type) != 0)) {
                 LxiMdnsServiceListElement* service = NewServiceListElement(serviceName, serviceType);
-                if (s_firstRegisteredService == null) {
-                    s_firstRegisteredService = service;
-                } else {
-                    Module1.SetNext(s_lastRegisteredService, service);
-                }
-                s_lastRegisteredService = service;
+                AppendServiceListElement(ref s_firstRegisteredService, ref s_lastRegisteredService, service);
 
                 _DNSServiceRef_t* serviceRef;
                 byte[] txtRecord = BuildTxtRecord(serviceType);
@@ -328,12 +321,7 @@ namespace Agilent.TMFramework.Connectivity
                     browse->ServiceRef = browseRef;
                     Module1.SetFd(browse, Module1.DNSServiceRefSockFD(browseRef));
                 }
-                if (s_firstBrowseService == null) {
-                    s_firstBrowseService = browse;
-                } else {
-                    Module1.SetNext(s_lastBrowseService, browse);
-                }
-                s_lastBrowseService = browse;
+                AppendServiceListElement(ref s_firstBrowseService, ref s_lastBrowseService, browse);
             }
             s_browseReplyWorkerThread = new Thread(BrowseReplyWorker);
             s_browseReplyWorkerThread.IsBackground = true;
@@ -471,6 +459,16 @@ namespace Agilent.TMFramework.Connectivity
             }
             Module1.SetServiceType(element, serviceType);
             return (element);
+        }
+
+        unsafe private static void AppendServiceListElement(ref LxiMdnsServiceListElement* first, ref LxiMdnsServiceListElement* last,
+            LxiMdnsServiceListElement* element) {
+            if (first == null) {
+                first = element;
+            } else {
+                Module1.SetNext(last, element);
+            }
+            last = element;
         }
 
         /// <summary>
