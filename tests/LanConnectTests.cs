@@ -83,6 +83,10 @@ namespace Agilent.TMFramework.Connectivity.Tests
             Assert.Equal(LxiMdnsServiceType.None, LxiMdnsAdaptor.RegisteredServices);
             Assert.Equal(LxiMdnsError.NoError, Rival.ClaimHostName("lan-host", out rivalHost));
             Rival.DNSServiceRefDeallocate(rivalHost);
+            // Registered again by hand, so Dispose waits until the adapter's deletion is handled and
+            // it releases nothing of the next test's
+            Assert.Equal(LxiMdnsError.NoError, LxiMdnsAdaptor.RegisterLxiServices(6, s_mac, LxiMdnsServiceType.Lxi, "lan-host", null,
+                "Lan Instrument", "DMM", "34461A", "MY12345678", "1.0.0"));
         }
     }
 }

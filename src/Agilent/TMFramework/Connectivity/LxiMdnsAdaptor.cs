@@ -351,19 +351,21 @@ namespace Agilent.TMFramework.Connectivity
                 return (LxiMdnsError.Refused);
             }
 
-            // Do the synchronous version of this method
-            err = RegisterHostNameImpl(resolvedHostName, desiredHostName, ipAddress);
+            try {
+                // Do the synchronous version of this method
+                err = RegisterHostNameImpl(resolvedHostName, desiredHostName, ipAddress);
 
-            // Call event handler if RegisterHostNameComplete != null
-            if (RegisterHostNameComplete != null) {
-                String hostName = s_resolvedHostName;
-                RegisterHostNameComplete(null, new RegisterHostNameCompleteEventArgs(hostName, err));
+                // Call event handler if RegisterHostNameComplete != null
+                if (RegisterHostNameComplete != null) {
+                    String hostName = s_resolvedHostName;
+                    RegisterHostNameComplete(null, new RegisterHostNameCompleteEventArgs(hostName, err));
+                }
+            } finally {
+                // Unlock
+                Monitor.Enter(s_registerHostNameLock);
+                s_registerHostNameIsBusy = false;
+                Monitor.Exit(s_registerHostNameLock);
             }
-
-            // Unlock
-            Monitor.Enter(s_registerHostNameLock);
-            s_registerHostNameIsBusy = false;
-            Monitor.Exit(s_registerHostNameLock);
 
             return(err);
         }
@@ -430,7 +432,7 @@ namespace Agilent.TMFramework.Connectivity
                 Thread.Sleep(100);
                 msTimeout -= 100;
             }
-            if (msTimeout <= 0) {
+            if (s_registerHostNameIsBusy) {
                 return (LxiMdnsError.Refused);
             }
             return (LxiMdnsError.NoError);
@@ -471,24 +473,26 @@ namespace Agilent.TMFramework.Connectivity
                 return (LxiMdnsError.Refused);
             }
 
-            // Do the synchronous version of this method
-            err = RegisterLxiServicesImpl( macAddressLength, macAddress, serviceTypes, hostName, resolvedServiceName,
-                desiredServiceName, instClass, model, serialNumber, firmwareVersion);
+            try {
+                // Do the synchronous version of this method
+                err = RegisterLxiServicesImpl( macAddressLength, macAddress, serviceTypes, hostName, resolvedServiceName,
+                    desiredServiceName, instClass, model, serialNumber, firmwareVersion);
 
-            // Call event handler if RegisterLxiServicesComplete != null
-            if (RegisterLxiServicesComplete != null) {
-                // Values are read after registration, so they hold the services that actually
-                // registered and the name actually claimed.
-                LxiMdnsServiceType resolvedServices = s_registeredServiceTypes;
-                String serviceName = s_resolvedServiceName;
-                RegisterLxiServicesComplete(null, 
-                    new RegisterLxiServicesCompleteEventArgs(serviceName, resolvedServices, err));
+                // Call event handler if RegisterLxiServicesComplete != null
+                if (RegisterLxiServicesComplete != null) {
+                    // Values are read after registration, so they hold the services that actually
+                    // registered and the name actually claimed.
+                    LxiMdnsServiceType resolvedServices = s_registeredServiceTypes;
+                    String serviceName = s_resolvedServiceName;
+                    RegisterLxiServicesComplete(null, 
+                        new RegisterLxiServicesCompleteEventArgs(serviceName, resolvedServices, err));
+                }
+            } finally {
+                // Unlock
+                Monitor.Enter(s_registerLxiServicesLock);
+                s_registerLxiServicesIsBusy = false;
+                Monitor.Exit(s_registerLxiServicesLock);
             }
-
-            // Unlock
-            Monitor.Enter(s_registerLxiServicesLock);
-            s_registerLxiServicesIsBusy = false;
-            Monitor.Exit(s_registerLxiServicesLock);
 
             return (err);
         }
@@ -553,7 +557,7 @@ namespace Agilent.TMFramework.Connectivity
                 Thread.Sleep(100);
                 msTimeout -= 100;
             }
-            if (msTimeout <= 0) {
+            if (s_registerLxiServicesIsBusy) {
                 return (LxiMdnsError.Refused);
             }
             return (LxiMdnsError.NoError);
