@@ -29,10 +29,10 @@ namespace Agilent.TMFramework.Connectivity.Tests
         [Fact]
         public void RegisterHostNameHoldsTheName() {
             IntPtr rival;
-            Assert.Equal(LxiMdnsError.NoError, LxiMdnsAdaptor.RegisterHostName(null, "j3-host", "127.0.0.1"));
-            Assert.Equal("j3-host", LxiMdnsAdaptor.ResolvedHostName);
-            Assert.Equal("j3-host", m_completed.HostName);
-            Assert.Equal(LxiMdnsError.NameConflict, Rival.ClaimHostName("j3-host", out rival));
+            Assert.Equal(LxiMdnsError.NoError, LxiMdnsAdaptor.RegisterHostName(null, "claimed-host", "127.0.0.1"));
+            Assert.Equal("claimed-host", LxiMdnsAdaptor.ResolvedHostName);
+            Assert.Equal("claimed-host", m_completed.HostName);
+            Assert.Equal(LxiMdnsError.NameConflict, Rival.ClaimHostName("claimed-host", out rival));
             Rival.DNSServiceRefDeallocate(rival);
         }
 
@@ -52,12 +52,12 @@ namespace Agilent.TMFramework.Connectivity.Tests
 
         [Fact]
         public void RegisterHostNameAsyncClaimsInTheBackground() {
-            Assert.Equal(LxiMdnsError.NoError, LxiMdnsAdaptor.RegisterHostNameAsync(null, "j4-host", "127.0.0.1"));
+            Assert.Equal(LxiMdnsError.NoError, LxiMdnsAdaptor.RegisterHostNameAsync(null, "background-host", "127.0.0.1"));
             Assert.True(LxiMdnsAdaptor.RegisterHostNameIsBusy);
             Assert.Equal(LxiMdnsError.Refused, LxiMdnsAdaptor.RegisterHostName(null, "other-host", "127.0.0.1"));
             Assert.True(m_done.Wait(5000));
             Assert.Equal(LxiMdnsError.NoError, m_completed.RegisterError);
-            Assert.Equal("j4-host", m_completed.HostName);
+            Assert.Equal("background-host", m_completed.HostName);
         }
 
         [Fact]

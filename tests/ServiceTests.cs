@@ -38,11 +38,11 @@ namespace Agilent.TMFramework.Connectivity.Tests
         [Fact]
         public void RegisterLxiServicesAdvertisesEveryTypeUnderOneName() {
             IntPtr rival;
-            Assert.Equal(LxiMdnsError.NoError, Register(AllTypes | LxiMdnsServiceType.ScpiRawControl, "J5 Instrument"));
-            Assert.Equal("J5 Instrument", LxiMdnsAdaptor.ResolvedServiceName);
+            Assert.Equal(LxiMdnsError.NoError, Register(AllTypes | LxiMdnsServiceType.ScpiRawControl, "Advertised Instrument"));
+            Assert.Equal("Advertised Instrument", LxiMdnsAdaptor.ResolvedServiceName);
             Assert.Equal(AllTypes, LxiMdnsAdaptor.RegisteredServices);
             Assert.Equal(AllTypes, m_completed.RegisteredServices);
-            Assert.Equal(LxiMdnsError.NameConflict, Rival.ClaimServiceName("J5 Instrument", "_scpi-telnet._tcp", out rival));
+            Assert.Equal(LxiMdnsError.NameConflict, Rival.ClaimServiceName("Advertised Instrument", "_scpi-telnet._tcp", out rival));
             Rival.DNSServiceRefDeallocate(rival);
         }
 
@@ -66,12 +66,12 @@ namespace Agilent.TMFramework.Connectivity.Tests
         [Fact]
         public void RegisterLxiServicesAsyncAdvertisesInTheBackground() {
             Assert.Equal(LxiMdnsError.NoError, LxiMdnsAdaptor.RegisterLxiServicesAsync((uint)m_mac.Length, m_mac, AllTypes, "svc-host",
-                null, "J6 Instrument", "DMM", "34461A", "MY12345678", "1.0.0"));
+                null, "Background Instrument", "DMM", "34461A", "MY12345678", "1.0.0"));
             Assert.True(LxiMdnsAdaptor.RegisterLxiServicesIsBusy);
             Assert.Equal(LxiMdnsError.Refused, Register(AllTypes, "Other Instrument"));
             Assert.True(m_done.Wait(10000));
             Assert.Equal(LxiMdnsError.NoError, m_completed.RegisterError);
-            Assert.Equal("J6 Instrument", m_completed.ServiceName);
+            Assert.Equal("Background Instrument", m_completed.ServiceName);
             Assert.Equal(AllTypes, m_completed.RegisteredServices);
         }
 
