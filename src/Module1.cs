@@ -1,11 +1,5 @@
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
-using System.Configuration.Assemblies;
 using System.Security;
-using System.Security.Permissions;
-using System.Reflection.Emit;
-using Microsoft.VisualC;
-using System.Security.Policy;
 using Agilent.TMFramework.Connectivity;
 
 internal unsafe class Module1
