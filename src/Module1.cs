@@ -105,10 +105,10 @@ internal unsafe class Module1
     }
 
     /// <summary>
-    /// Browse callback: the context carries the element that receives the discovered service name;
-    /// flags, errorCode, regtype and domain are not used.
+    /// Service registration callback: the context carries the element that receives the registered
+    /// service name; flags, errorCode, regtype and domain are not used.
     /// </summary>
-    internal static unsafe void BrowseReply(_DNSServiceRef_t* client, uint flags, int errorCode, sbyte* name, sbyte* regtype, sbyte* domain, void* context)
+    internal static unsafe void RegisterReply(_DNSServiceRef_t* sdRef, uint flags, int errorCode, sbyte* name, sbyte* regtype, sbyte* domain, void* context)
     {
         // Without a context element there is nowhere to store the name, so the reply is dropped.
         if (context != null)

@@ -217,11 +217,11 @@ namespace Agilent.TMFramework.Connectivity
         }
 
         /// <summary>
-        /// Register callback: the reply's error goes to the element, the name through BrowseReply.
+        /// Register callback: the reply's error goes to the element, the name through Module1.RegisterReply.
         /// </summary>
         unsafe private static void RegisterServiceReply(_DNSServiceRef_t* sdRef, uint flags, int errorCode, sbyte* name, sbyte* regtype, sbyte* domain, void* context) {
             Module1.SetError((LxiMdnsServiceListElement*)context, errorCode);
-            Module1.BrowseReply(sdRef, flags, errorCode, name, regtype, domain, context);
+            Module1.RegisterReply(sdRef, flags, errorCode, name, regtype, domain, context);
         }
 
         private static NetworkInterface FindAdapter(uint macAddressLength, byte[] macAddress) {
