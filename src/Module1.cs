@@ -14,7 +14,7 @@ internal unsafe class Module1
         element->ServiceRef = null;
         element->Fd = 0;
         element->Error = 0;
-        element->ServiceType = (LxiMdnsServiceType)0;
+        element->ServiceType = LxiMdnsServiceType.None;
         return element;
     }
 
@@ -121,68 +121,68 @@ internal unsafe class Module1
     /// Registration callback: stores the reply's errorCode in the element passed as context, where
     /// GetError can read it later.
     /// </summary>
-    internal static unsafe void RegisterRecordReply(_DNSServiceRef_t* sdRef, _DNSRecordRef_t* RecordRef, uint flags, int errorCode, void* context)
+    internal static unsafe void RegisterRecordReply(_DNSServiceRef_t* sdRef, _DNSRecordRef_t* recordRef, uint flags, int errorCode, void* context)
     {
         ((LxiMdnsServiceListElement*)context)->Error = errorCode;
     }
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("KERNEL32.DLL", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    public static extern void Sleep(uint p0);
+    public static extern void Sleep(uint milliseconds);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
-    public static extern unsafe int DNSServiceCreateConnection(_DNSServiceRef_t** p0);
+    public static extern unsafe int DNSServiceCreateConnection(_DNSServiceRef_t** sdRef);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("WS2_32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    public static extern unsafe uint inet_addr(sbyte* p0);
+    public static extern unsafe uint inet_addr(sbyte* address);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("IPHLPAPI.DLL", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    public static extern unsafe uint GetIfTable(_MIB_IFTABLE* p0, uint* p1, int p2);
+    public static extern unsafe uint GetIfTable(_MIB_IFTABLE* ifTable, uint* size, int order);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("KERNEL32.DLL", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    public static extern unsafe void* GlobalFree(void* p0);
+    public static extern unsafe void* GlobalFree(void* memory);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("IPHLPAPI.DLL", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    public static extern unsafe uint GetIpAddrTable(_MIB_IPADDRTABLE* p0, uint* p1, int p2);
+    public static extern unsafe uint GetIpAddrTable(_MIB_IPADDRTABLE* ipAddrTable, uint* size, int order);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("KERNEL32.DLL", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    public static extern unsafe void* GlobalAlloc(uint p0, uint p1);
+    public static extern unsafe void* GlobalAlloc(uint flags, uint bytes);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
-    public static extern unsafe int DNSServiceProcessResult(_DNSServiceRef_t* p0);
+    public static extern unsafe int DNSServiceProcessResult(_DNSServiceRef_t* sdRef);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("WS2_32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    public static extern unsafe int __WSAFDIsSet(uint p0, fd_set* p1);
+    public static extern unsafe int __WSAFDIsSet(uint fd, fd_set* set);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("WS2_32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    public static extern unsafe int select(int p0, fd_set* p1, fd_set* p2, fd_set* p3, timeval* p4);
+    public static extern unsafe int select(int nfds, fd_set* readfds, fd_set* writefds, fd_set* exceptfds, timeval* timeout);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
-    public static extern unsafe int DNSServiceRefSockFD(_DNSServiceRef_t* p0);
+    public static extern unsafe int DNSServiceRefSockFD(_DNSServiceRef_t* sdRef);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("MSVCP140_CLR0400.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "??2@YAPAXI@Z", SetLastError = true)]
-    public static extern unsafe void* @new(uint p0);
+    public static extern unsafe void* @new(uint size);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("MSVCP140_CLR0400.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "??3@YAXPAX@Z", SetLastError = true)]
-    public static extern unsafe void delete(void* p0);
+    public static extern unsafe void delete(void* pointer);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    public static extern unsafe sbyte* strncpy(sbyte* p0, sbyte* p1, uint p2);
+    public static extern unsafe sbyte* strncpy(sbyte* destination, sbyte* source, uint count);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
-    public static extern unsafe void DNSServiceRefDeallocate(_DNSServiceRef_t* p0);
+    public static extern unsafe void DNSServiceRefDeallocate(_DNSServiceRef_t* sdRef);
 }

@@ -16,7 +16,7 @@ namespace Agilent.TMFramework.Connectivity
         internal const ushort kDNSServiceClass_IN = 1;
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        internal delegate void DNSServiceRegisterRecordReply(_DNSServiceRef_t* sdRef, _DNSRecordRef_t* RecordRef, uint flags, int errorCode, void* context);
+        internal delegate void DNSServiceRegisterRecordReply(_DNSServiceRef_t* sdRef, _DNSRecordRef_t* recordRef, uint flags, int errorCode, void* context);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         internal delegate void DNSServiceRegisterReply(_DNSServiceRef_t* sdRef, uint flags, int errorCode, sbyte* name, sbyte* regtype, sbyte* domain, void* context);
@@ -38,7 +38,7 @@ namespace Agilent.TMFramework.Connectivity
 
         [SuppressUnmanagedCodeSecurity]
         [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
-        internal static extern int DNSServiceRegisterRecord(_DNSServiceRef_t* sdRef, _DNSRecordRef_t** RecordRef, uint flags, uint interfaceIndex,
+        internal static extern int DNSServiceRegisterRecord(_DNSServiceRef_t* sdRef, _DNSRecordRef_t** recordRef, uint flags, uint interfaceIndex,
             string fullname, ushort rrtype, ushort rrclass, ushort rdlen, void* rdata, uint ttl, DNSServiceRegisterRecordReply callBack, void* context);
 
         [SuppressUnmanagedCodeSecurity]
