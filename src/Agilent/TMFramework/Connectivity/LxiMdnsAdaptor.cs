@@ -212,11 +212,8 @@ namespace Agilent.TMFramework.Connectivity
         /// static instance list.
         /// </summary>
         unsafe internal static void GatherServiceDetails(LxiMdnsServiceInstance* serviceInstance) {
-            uint sockFd;
-
             // Calculate the socket descriptor stored inside the DNSServiceRef
-            sockFd = NativeMethods.DNSServiceRefSockFD(serviceInstance->serviceRef);
-            serviceInstance->socketDescriptor = (int)sockFd;
+            serviceInstance->socketDescriptor = Module1.DNSServiceRefSockFD(serviceInstance->serviceRef);
 
             // Add this service instance to the list of service instances
             if (s_firstServiceInstance == null) {

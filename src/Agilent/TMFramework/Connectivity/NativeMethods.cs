@@ -34,10 +34,6 @@ namespace Agilent.TMFramework.Connectivity
 
         [SuppressUnmanagedCodeSecurity]
         [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
-        internal static extern uint DNSServiceRefSockFD(_DNSServiceRef_t* sdRef);
-
-        [SuppressUnmanagedCodeSecurity]
-        [DllImport("Eromedmsvcdll64.dll", CallingConvention = CallingConvention.StdCall)]
         internal static extern int DNSServiceRegisterRecord(_DNSServiceRef_t* sdRef, _DNSRecordRef_t** recordRef, uint flags, uint interfaceIndex,
             string fullname, ushort rrtype, ushort rrclass, ushort rdlen, void* rdata, uint ttl, DNSServiceRegisterRecordReply callBack, void* context);
 
