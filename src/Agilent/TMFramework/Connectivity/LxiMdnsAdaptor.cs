@@ -77,7 +77,7 @@ namespace Agilent.TMFramework.Connectivity
         private static uint s_browseMacAddressLength;
         private static byte[] s_browseMacAddress;
         private static bool s_browseStopNow;
-        private static System.Threading.Thread s_browseReplyWorkerThread;
+        private static Thread s_browseReplyWorkerThread;
 
         /// <summary>
         /// Each busy flag is only tested and set while holding its matching lock object. This
@@ -142,7 +142,6 @@ namespace Agilent.TMFramework.Connectivity
             // This runs on a thread pool thread. The busy flag was already set by
             // RegisterHostNameAsync before the item was queued.
             LxiMdnsRegisterHostNameParameters registrationParameters = (LxiMdnsRegisterHostNameParameters)state;
-            string resolvedHostName;
 
             // Do mDNS stuff
             LxiMdnsError err = RegisterHostNameImpl(registrationParameters.ResolvedHostName, registrationParameters.DesiredHostName, registrationParameters.IpAddress);
@@ -151,8 +150,7 @@ namespace Agilent.TMFramework.Connectivity
             if (RegisterHostNameComplete != null) {
                 // The name actually claimed is read back from the static state that
                 // RegisterHostNameImpl updates.
-                resolvedHostName = s_resolvedHostName;
-                RegisterHostNameComplete(null, new RegisterHostNameCompleteEventArgs(resolvedHostName, err));
+                RegisterHostNameComplete(null, new RegisterHostNameCompleteEventArgs(s_resolvedHostName, err));
             }
 
             // Unlock
@@ -171,12 +169,10 @@ namespace Agilent.TMFramework.Connectivity
         /// WorkerThread for RegisterLxiServices...
         /// </summary>
         /// <param name="state"></param>
-        unsafe internal static void RegisterLxiServicesWorker(Object state) {
+        internal static void RegisterLxiServicesWorker(Object state) {
             // Same pattern as RegisterHostNameWorker. RegisterLxiServicesAsync set the busy flag
             // before queueing this item.
             LxiMdnsRegisterLxiServicesParameters registrationParameters = (LxiMdnsRegisterLxiServicesParameters) state;
-            string resolvedServiceName;
-            LxiMdnsServiceType enabledServiceTypes;
 
             // Do mDNS stuff
             LxiMdnsError err = RegisterLxiServicesImpl(registrationParameters.MacAddressLength, registrationParameters.MacAddress,
@@ -189,9 +185,7 @@ namespace Agilent.TMFramework.Connectivity
             if (RegisterLxiServicesComplete != null) {
                 // Registered types and the resolved name come from static state, not from the
                 // request parameters.
-                enabledServiceTypes = s_registeredServiceTypes;
-                resolvedServiceName = s_resolvedServiceName;
-                RegisterLxiServicesComplete(null, new RegisterLxiServicesCompleteEventArgs(resolvedServiceName, enabledServiceTypes, err));
+                RegisterLxiServicesComplete(null, new RegisterLxiServicesCompleteEventArgs(s_resolvedServiceName, s_registeredServiceTypes, err));
             }
 
             // Unlock
@@ -354,8 +348,7 @@ namespace Agilent.TMFramework.Connectivity
 
                 // Call event handler if RegisterHostNameComplete != null
                 if (RegisterHostNameComplete != null) {
-                    String hostName = s_resolvedHostName;
-                    RegisterHostNameComplete(null, new RegisterHostNameCompleteEventArgs(hostName, err));
+                    RegisterHostNameComplete(null, new RegisterHostNameCompleteEventArgs(s_resolvedHostName, err));
                 }
             } finally {
                 // Unlock
@@ -479,10 +472,8 @@ namespace Agilent.TMFramework.Connectivity
                 if (RegisterLxiServicesComplete != null) {
                     // Values are read after registration, so they hold the services that actually
                     // registered and the name actually claimed.
-                    LxiMdnsServiceType resolvedServices = s_registeredServiceTypes;
-                    String serviceName = s_resolvedServiceName;
                     RegisterLxiServicesComplete(null, 
-                        new RegisterLxiServicesCompleteEventArgs(serviceName, resolvedServices, err));
+                        new RegisterLxiServicesCompleteEventArgs(s_resolvedServiceName, s_registeredServiceTypes, err));
                 }
             } finally {
                 // Unlock
